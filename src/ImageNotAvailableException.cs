@@ -1,0 +1,17 @@
+namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
+{
+    using System;
+
+    /// <summary>
+    /// Serializable so it can cross app-domain or remoting boundaries like other exceptions.
+    /// </summary>
+    [Serializable]
+    public class ImageNotAvailableException
+        : Exception
+    {
+        public ImageNotAvailableException()
+            : base("No images available")
+        {
+        }
+    }
+}
