@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using Torritix.TrustedDevice.Agent.Plugin.ImageStore.Events;
+using Torritix.TrustedDevice.Agent.Plugin.ImageStore.Interfaces;
 using Torritix.TrustedDevice.Common;
 using Torritix.TrustedDevice.Common.Events;
 using Torritix.TrustedDevice.Common.Interfaces;

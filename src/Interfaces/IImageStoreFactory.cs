@@ -1,5 +1,6 @@
 using Torritix.TrustedDevice.Common;
 using Torritix.TrustedDevice.Common.Interfaces;
+using Torritix.TrustedDevice.Plugin.ImageStore;
 using Torritix.TrustedDevice.Sel.Interfaces;
 
 namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Interfaces

@@ -16,21 +16,23 @@ namespace Torritix.TrustedDevice.Plugin.ImageStore
         /// <param name="bootBlockFile">Boot block image file instance to store</param>
         /// <param name="format">Type of boot block image</param>
         /// <returns>
-        /// Item1 true if successful, otherwise false; Item2 The image path; Item3 The capture time; Item4 The hash value.
-        /// If Item1 is false the other items will be the default value for that item type.
+        /// Item1 true if the image is new, false if it was stored already; Item2 The image path; Item3 The capture time;
+        /// Item4 The hash value; Item5 The hash with the boot block sub header excluded.
+        /// If Item1 is false the other items are those of the image already stored.
         /// </returns>
         /// <exception cref="IOException">Storage device read/write error</exception>
-        Tuple<bool,string,DateTime, byte[]> AddImageToStore( IBootBlockImageFile bootBlockFile, StoredImageFormat format );
+        Tuple<bool,string,DateTime, byte[], byte[]> AddImageToStore( IBootBlockImageFile bootBlockFile, StoredImageFormat format );
 
         /// <summary>Adds image to the cache</summary>
         /// <param name="stream">Data stream containing the data</param>
         /// <param name="format">Type of boot block image</param>
         /// <returns>
-        /// Item1 true if successful, otherwise false; Item2 The image path; Item3 The capture time; Item4 The hash value.
-        /// If Item1 is false the other items will be the default value for that item type.
+        /// Item1 true if the image is new, false if it was stored already; Item2 The image path; Item3 The capture time;
+        /// Item4 The hash value; Item5 The hash with the boot block sub header excluded.
+        /// If Item1 is false the other items are those of the image already stored.
         /// </returns>
         /// <exception cref="IOException">Storage device read/write error</exception>
-        Tuple<bool, string, DateTime, byte[]> AddImageToStore( Stream stream, StoredImageFormat format );
+        Tuple<bool, string, DateTime, byte[], byte[]> AddImageToStore( Stream stream, StoredImageFormat format );
 
         /// <summary>Enumerates the image data objects for the cached images</summary>
         /// <returns>An enumerator that produce by <see cref="IImageMetadata" /> instances</returns>
