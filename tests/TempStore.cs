@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Text;
+using Torritix.TrustedDevice.Agent.Plugin.ImageStore.Interfaces;
+using Torritix.TrustedDevice.Common.Interfaces;
 using Torritix.TrustedDevice.Stubs;
 
 namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
@@ -26,5 +29,14 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
         public SecureImageStore NewStore() => new SecureImageStore(StoreFolder, NewEventLog(), "ImageStore", new StandardErrorLogHelper());
 
         public void Dispose() => Directory.Delete(Root, true);
+    }
+
+    public sealed class SignatureHelper : ILegacySignatureHelper
+    {
+        private readonly HmacImageSigner Signer = new HmacImageSigner(Encoding.UTF8.GetBytes("test key"));
+
+        public IImageSignatureCreator SignatureCreator => Signer;
+
+        public IImageSignatureValidator SignatureValidator => Signer;
     }
 }
