@@ -26,13 +26,15 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
             }
         }
 
-        /// <summary>Two legacy images, a second apart so that their names and order differ.</summary>
+        /// <summary>Two legacy images, a second apart so that their names and order differ; the newer one from a captured boot block.</summary>
         private static IImageStore LegacyStoreWithTwoImages(TempStore temp)
         {
             var store = LegacyStore(temp);
             Add(store, Older);
             Thread.Sleep(1100);
-            Add(store, Newer);
+            string capture = Path.Combine(temp.Root, "capture.bin");
+            File.WriteAllBytes(capture, Newer);
+            store.AddImageToStore(new BootBlockImageFile(capture), StoredImageFormat.BootBlock);
             return store;
         }
 
