@@ -122,15 +122,21 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
             // security before it is read, so the hashing and copying below never touch the
             // caller's source file.
             bootBlockFile.CopyTo(tempfn);
-
-            FileInfo tempFileInfo = new FileInfo(tempfn);
-            tempFileInfo.SetAccessControl(FileSecurity);
-
-            // The stream stays open until the stream overload has hashed and copied it, and is
-            // closed after it returns.
-            using (FileStream fs = System.IO.File.OpenRead(tempfn))
+            try
             {
-                return AddImageToStore(fs, format);
+                FileInfo tempFileInfo = new FileInfo(tempfn);
+                tempFileInfo.SetAccessControl(FileSecurity);
+
+                // The stream stays open until the stream overload has hashed and copied it, and is
+                // closed after it returns; the temp copy is then deleted, whether or not it was added.
+                using (FileStream fs = System.IO.File.OpenRead(tempfn))
+                {
+                    return AddImageToStore(fs, format);
+                }
+            }
+            finally
+            {
+                System.IO.File.Delete(tempfn);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Torritix.TrustedDevice.Agent.Common.Events;
 using Torritix.TrustedDevice.Agent.Plugin.ImageStore.Events;
 using Torritix.TrustedDevice.Common.Events;
+using Torritix.TrustedDevice.Common.Interfaces;
 using Torritix.TrustedDevice.Sel.Interfaces;
 using Torritix.TrustedDevice.Stubs;
 using Xunit;
@@ -93,13 +94,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
         {
             using (var temp = new TempStore())
             {
-                string source = Path.Combine(temp.Root, "capture.bin");
-                File.WriteAllBytes(source, BootBlock);
+                var bootBlock = new RecordingBootBlock();
                 var store = temp.NewStore();
 
-                Assert.Throws<PlatformNotSupportedException>(() => store.AddImageToStore(new BootBlockImageFile(source), StoredImageFormat.BootBlock));
+                Assert.Throws<PlatformNotSupportedException>(() => store.AddImageToStore(bootBlock, StoredImageFormat.BootBlock));
                 Assert.Empty(store.GetStoredImages());
                 Assert.Empty(Directory.GetFiles(temp.StoreFolder));
+                Assert.False(File.Exists(bootBlock.CopiedTo));
             }
         }
 
@@ -107,6 +108,14 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
         public void RefusesAQueueThatCannotBeConsumed()
         {
             Assert.Throws<ArgumentException>(() => new SecureImageStore("store", new PostOnlyQueue(), "ImageStore", new StandardErrorLogHelper()));
+        }
+
+        /// <summary>A captured boot block that remembers where the store copied it.</summary>
+        private class RecordingBootBlock : IBootBlockImageFile
+        {
+            public string? CopiedTo;
+
+            public void CopyTo(string path) => File.WriteAllBytes(CopiedTo = path, BootBlock);
         }
 
         private class PostOnlyQueue : IEventQueue
