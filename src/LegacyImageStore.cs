@@ -66,6 +66,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
 
             Directory.CreateDirectory(StoreLocation);
             DateTime captureTime = DateTime.UtcNow;
+            // A name already taken within the same second moves on to the next free second, so
+            // no image overwrites another.
+            while (File.Exists(Path.Combine(StoreLocation, ImageNameFormatter.CreateFileName(format, captureTime))))
+            {
+                captureTime = captureTime.AddSeconds(1);
+            }
+
             var image = new StoredImageFile(Path.Combine(StoreLocation, ImageNameFormatter.CreateFileName(format, captureTime)), LegacySignatureHelper);
             using (FileStream outfs = File.Create(image.ImagePath))
             {

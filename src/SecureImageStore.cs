@@ -197,12 +197,16 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
 
             if (oldImage is null)
             {
-                // The name is built from the UTC capture time, so two new images of the same
-                // format created within the same name resolution would share a path and the second
-                // would overwrite the first.
+                // The name is built from the UTC capture time, so a new image whose name is already
+                // taken within the same second is named after the next free second instead of
+                // overwriting the earlier image.
                 DateTime captureTime = DateTime.UtcNow;
                 string filename = ImageNameFormatter.CreateFileName(format, captureTime);
                 string filepath = Path.Combine(this.StoreLocation, filename);
+                for (int seconds = 1; File.Exists(filepath); seconds++)
+                {
+                    filepath = Path.Combine(this.StoreLocation, ImageNameFormatter.CreateFileName(format, captureTime.AddSeconds(seconds)));
+                }
                 using (FileStream outfs = System.IO.File.Open(filepath, FileMode.Create, FileAccess.Write))
                 {
                     // Rewind again because hashing left the stream at its end.

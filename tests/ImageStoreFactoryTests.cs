@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Torritix.TrustedDevice.Agent.Common.Events;
 using Torritix.TrustedDevice.Agent.Plugin.ImageStore.Events;
 using Torritix.TrustedDevice.Plugin.ImageStore;
@@ -26,12 +25,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
             }
         }
 
-        /// <summary>Two legacy images, a second apart so that their names and order differ; the newer one from a captured boot block.</summary>
+        /// <summary>Two legacy images added within the same second; the newer one from a captured boot block.</summary>
         private static IImageStore LegacyStoreWithTwoImages(TempStore temp)
         {
             var store = LegacyStore(temp);
             Add(store, Older);
-            Thread.Sleep(1100);
             string capture = Path.Combine(temp.Root, "capture.bin");
             File.WriteAllBytes(capture, Newer);
             store.AddImageToStore(new BootBlockImageFile(capture), StoredImageFormat.BootBlock);

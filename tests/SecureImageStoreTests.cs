@@ -44,6 +44,10 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Tests
                 Assert.Equal(added.Item2, again.Item2);
                 Assert.Equal(added.Item4, again.Item4);
                 Assert.Single(store.GetStoredImages());
+
+                var other = Add(store, MemoryCopy, StoredImageFormat.BootBlock);
+                Assert.NotEqual(added.Item2, other.Item2);
+                Assert.Equal(BootBlock, File.ReadAllBytes(added.Item2));
             }
         }
 
