@@ -197,6 +197,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
 
             if (oldImage is null)
             {
+                // A read-only store refuses the image before its file is written, so no unrecorded
+                // file is left in the store.
+                if (Providername is null)
+                {
+                    throw new InvalidOperationException("Failed to add image to store. Providername is null.");
+                }
+
                 // The name is built from the UTC capture time, so a new image whose name is already
                 // taken within the same second is named after the next free second instead of
                 // overwriting the earlier image.
