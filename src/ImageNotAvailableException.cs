@@ -1,6 +1,7 @@
 namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
 {
     using System;
+    using System.Runtime.Serialization;
 
     /// <summary>
     /// Serializable so it can cross app-domain or remoting boundaries like other exceptions.
@@ -11,6 +12,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore
     {
         public ImageNotAvailableException()
             : base("No images available")
+        {
+        }
+
+        protected ImageNotAvailableException(SerializationInfo serializationInfo, StreamingContext streamingContext)
+            : base(serializationInfo, streamingContext)
         {
         }
     }
