@@ -108,22 +108,22 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Events
         private void SerializeDataPrivate()
         {
             // Layout: image format, Int32 path length, UTF-8 path, hash type, then hash bytes.
-            var imageFormatStrBytes = UnderlyingEnumBitConverter.ToBytes(ImageFormat);
+            var imageFormatBytes = UnderlyingEnumBitConverter.ToBytes(ImageFormat);
             var filePathBytes = System.Text.Encoding.UTF8.GetBytes(FilePath);
             var filePathSizeBytes = BitConverter.GetBytes(filePathBytes?.Length ?? 0);
 
-            var hashAlgorithmStrBytes = UnderlyingEnumBitConverter.ToBytes(HashType);
+            var hashAlgorithmBytes = UnderlyingEnumBitConverter.ToBytes(HashType);
 
-            var dataSize = imageFormatStrBytes.Length;
+            var dataSize = imageFormatBytes.Length;
             dataSize += filePathBytes?.Length ?? 0;
             dataSize += filePathSizeBytes.Length;
-            dataSize += hashAlgorithmStrBytes.Length;
+            dataSize += hashAlgorithmBytes.Length;
             dataSize += Hash?.Count ?? 0;
 
             Data = new byte[dataSize];
             // The fixed offsets 4, 8 and 12 assume the format and hash-type encodings each take
             // four bytes, and the Int32 length also takes four.
-            imageFormatStrBytes.CopyTo(Data, 0);
+            imageFormatBytes.CopyTo(Data, 0);
 
             //Encode the string length into the message
             filePathSizeBytes.CopyTo(Data, 4);
@@ -132,7 +132,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.ImageStore.Events
 
             // Example: with a 10-byte path, the format is at 0-3, the length at 4-7, the path at
             // 8-17, the hash type at 18-21 and a 32-byte hash at 22-53, so Data is 54 bytes.
-            hashAlgorithmStrBytes.CopyTo(Data, 8 + (filePathBytes?.Length ?? 0));
+            hashAlgorithmBytes.CopyTo(Data, 8 + (filePathBytes?.Length ?? 0));
 
             Hash?.ToArray().CopyTo(Data, 12 + (filePathBytes?.Length ?? 0));
         }
